@@ -9,7 +9,6 @@ using CALNOTO.RabbitMQ.BusinessLogic;
 
 public static class Program
 {
-    // args: API [name=value ...]; null where no method carries the API name
     public static CloudDataEntity Call(string[] args)
     {
         var param = new CloudParamEntity();
@@ -34,7 +33,7 @@ public static class Program
 
     static int Main(string[] args)
     {
-        if (args.Length == 1 && args[0] == "consume")
+        if (args.FirstOrDefault() == "consume")
         {
             string queue = EnumProducterType.NextSaleAdd_StockShare.ToString();
             using var conn = ProducterHelper.Connect();
@@ -49,13 +48,8 @@ public static class Program
             channel.BasicConsume(queue, false, consumer);
             Thread.Sleep(Timeout.Infinite);
         }
-        var result = args.Length == 0 ? null : Call(args);
-        if (result == null)
-        {
-            Console.WriteLine($"no API named {args.FirstOrDefault()}");
-            return 1;
-        }
-        Console.WriteLine(JsonHelper.ModelToJson(result));
-        return 0;
+        var result = Call(args);
+        Console.WriteLine(result == null ? "no API named " + args[0] : JsonHelper.ModelToJson(result));
+        return result == null ? 1 : 0;
     }
 }

@@ -26,14 +26,13 @@ namespace Cloud.Public
     public class CloudParam
     {
         public string Value;
-        public CloudDataType DataType;
         public int ToInt32() => Convert.ToInt32(Value);
         public long ToIn64() => Convert.ToInt64(Value);
     }
 
     public class CloudParamEntity : Dictionary<string, CloudParam>
     {
-        public void Set(string name, string value, CloudDataType type) => this[name] = new CloudParam { Value = value, DataType = type };
+        public void Set(string name, string value, CloudDataType type) => this[name] = new CloudParam { Value = value };
         public CloudParam Get(string name) => TryGetValue(name, out var p) ? p : new CloudParam();
     }
 

@@ -7,29 +7,28 @@ using Xunit;
 public class StockShareTests
 {
     static void Sql(string sql) { using var db = new CloudRequest().GetDbBase(); db.Execute(sql); }
-    static long Num(string sql) { using var db = new CloudRequest().GetDbBase(); return Convert.ToInt64(db.Query(sql)[0].Values.First()); }
+    static string Get(string sql) { using var db = new CloudRequest().GetDbBase(); return Convert.ToString(db.Query(sql)[0].Values.First()); }
     static CloudDataEntity Call(params string[] args) => Program.Call(args);
     static string Rows(string data, params string[] names) => string.Join(",", JArray.Parse(data).Select(r => string.Join(" ", names.Select(n => r[n]))));
 
-    public StockShareTests() => Sql(@"DELETE FROM b_style; DELETE FROM b_size; DELETE FROM b_depot; DELETE FROM b_clothing; DELETE FROM d_stock;
-DELETE FROM c_next_stockshare_style; DELETE FROM c_next_stockshare_depot; DELETE FROM c_next_stockshare; DELETE FROM c_next_stockshare_hjhistory; DELETE FROM calnoto_power.s_select;
-INSERT INTO b_style VALUES (1,'ST01','Shirt'),(2,'ST02','Coat'); INSERT INTO b_size VALUES (1,'S',1),(2,'M',2);
+    public StockShareTests() => Sql(string.Concat("b_style b_size b_depot b_clothing d_stock c_next_stockshare_style c_next_stockshare_depot c_next_stockshare c_next_stockshare_hjhistory calnoto_power.s_select"
+        .Split().Select(t => $"DELETE FROM {t};")) + @"INSERT INTO b_style VALUES (1,'ST01','Shirt'),(2,'ST02','Coat'); INSERT INTO b_size VALUES (1,'S',1),(2,'M',2);
 INSERT INTO b_depot VALUES (1,'D01','North','east'),(2,'D02','South','west');
 INSERT INTO b_clothing VALUES (11,1,1,1),(12,1,1,2),(13,1,2,1),(21,2,1,1); INSERT INTO d_stock VALUES (1,11,5),(2,11,3),(1,12,4),(1,21,7)");
 
     [Theory]
-    [InlineData("style", "depot", 7)]
-    [InlineData("depot", "style", 3)]
-    public void SetListAndRemoveShared(string kind, string other, int left)
+    [InlineData("style", "depot", "7")]
+    [InlineData("depot", "style", "3")]
+    public void SetListAndRemoveShared(string kind, string other, string left)
     {
-        Sql($"INSERT INTO c_next_stockshare_{other}({other}_id) VALUES (1),(2); INSERT INTO calnoto_power.s_select VALUES (1,'b_{kind}',1),(1,'b_{kind}',2),(2,'b_{kind}',3)");
+        Sql($"INSERT INTO c_next_stockshare_{other}({other}_id) VALUES (1),(2); INSERT INTO calnoto_power.s_select VALUES (1,'b_{kind}',1),(1,'b_{kind}',2),(2,'b_{kind}',2)");
         Assert.Equal(2, Call($"business.stockshare.{kind}.set").RecordCount);
-        Assert.Equal(8, Num("SELECT nums FROM c_next_stockshare WHERE clothing_id=11"));
+        Assert.Equal("8", Get("SELECT nums FROM c_next_stockshare WHERE clothing_id=11"));
         var page = Call($"business.stockshare.{kind}.page.get", "pageindex=1", "pagesize=10", $"{kind}id=02");
         Assert.Equal("1 2", page.RecordCount + " " + Rows(page.Data, "id"));
-        Sql("DELETE FROM calnoto_power.s_select WHERE id=2");
+        Sql("DELETE FROM calnoto_power.s_select WHERE userid=1 AND id=2");
         Call($"business.stockshare.{kind}.del");
-        Assert.Equal(left, Num("SELECT SUM(nums) FROM c_next_stockshare"));
+        Assert.Equal(left, Get("SELECT SUM(nums) FROM c_next_stockshare"));
         Assert.Null(Call("business.no.such"));
     }
 
@@ -38,10 +37,8 @@ INSERT INTO b_clothing VALUES (11,1,1,1),(12,1,1,2),(13,1,2,1),(21,2,1,1); INSER
     {
         Sql("INSERT INTO c_next_stockshare VALUES (11,8); INSERT INTO c_next_stockshare_hjhistory(mark,itemname,bill_code,clothing_id,nums) VALUES (1,'NEXT订单-核减','B1',11,2),(1,'NEXT订单-核减','B2',11,1)");
         Call("business.rabbitMQ.stockshare.do", "online_flag=1", "itemname=NEXT订单", "bill_code=B1", "clothing_id=11", "nums=2");
-        Assert.Equal(6, Num("SELECT nums FROM c_next_stockshare WHERE clothing_id=11"));
-        Assert.Equal(1, Num("SELECT COUNT(*) FROM c_next_stockshare_hjhistory WHERE mark=0 AND itemname='NEXT订单' AND bill_code='B1' AND nums=2"));
-        Assert.Equal(1, Num("SELECT COUNT(*) FROM c_next_stockshare_hjhistory WHERE mark=1 AND bill_code='B2'"));
-        Assert.Equal(1, Num("SELECT COUNT(*) FROM c_next_stockshare_hjhistory WHERE mark=1"));
+        Assert.Equal("6", Get("SELECT nums FROM c_next_stockshare WHERE clothing_id=11"));
+        Assert.Equal("1 NEXT订单-核减 B2 1,0 NEXT订单 B1 2", Get("SELECT GROUP_CONCAT(CONCAT_WS(' ',mark,itemname,bill_code,nums) ORDER BY id) FROM c_next_stockshare_hjhistory"));
     }
 
     [Fact]
@@ -49,9 +46,9 @@ INSERT INTO b_clothing VALUES (11,1,1,1),(12,1,1,2),(13,1,2,1),(21,2,1,1); INSER
     {
         Sql("INSERT INTO c_next_stockshare_style(style_id) VALUES (1),(2); INSERT INTO c_next_stockshare_depot(depot_id) VALUES (1); INSERT INTO c_next_stockshare VALUES (99,1); INSERT INTO c_next_stockshare_hjhistory(mark,clothing_id,nums) VALUES (1,11,2),(0,12,1)");
         Call("business.rabbitMQ.stockshare.do", "ids=11,99");
-        Assert.Equal("1 3", Num("SELECT COUNT(*) FROM c_next_stockshare") + " " + Num("SELECT nums FROM c_next_stockshare WHERE clothing_id=11"));
+        Assert.Equal("11 3", Get("SELECT GROUP_CONCAT(clothing_id,' ',nums) FROM c_next_stockshare"));
         Call("business.rabbitMQ.stockshare.do");
-        Assert.Equal("4 14", Num("SELECT COUNT(*) FROM c_next_stockshare") + " " + Num("SELECT SUM(nums) FROM c_next_stockshare"));
+        Assert.Equal("4 14", Get("SELECT CONCAT_WS(' ',COUNT(*),SUM(nums)) FROM c_next_stockshare"));
     }
 
     [Fact]
@@ -65,7 +62,7 @@ INSERT INTO b_clothing VALUES (11,1,1,1),(12,1,1,2),(13,1,2,1),(21,2,1,1); INSER
         channel.QueuePurge(queue);
         Call("business.stockshare.change.test", "bill_code=B9", "clothing_id=11", "nums=3");
         Program.Consume(channel.BasicGet(queue, true).Body.ToArray());
-        Assert.Equal(5, Num("SELECT nums FROM c_next_stockshare WHERE clothing_id=11"));
+        Assert.Equal("5", Get("SELECT nums FROM c_next_stockshare WHERE clothing_id=11"));
     }
 
     [Fact]
