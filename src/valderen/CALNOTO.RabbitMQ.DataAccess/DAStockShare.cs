@@ -44,13 +44,9 @@ FROM b_clothing c INNER JOIN c_next_stockshare_style ss ON ss.style_id=c.style_i
             else if (stepname.Equals("2.汇总计算数据"))
             {
                 DbArray sizes = dbase.Query(string.Format("SELECT DISTINCT b.id,b.sizeid,b.showorder FROM {0} a INNER JOIN b_size b ON a.size_id=b.id ORDER BY b.showorder", temptable));
-                string items = "";
-                foreach (var (item, field) in new[] { ("可配库存", "kp_nums"), ("共享库存", "share_nums") })
-                {
-                    items += (items == "" ? "" : " UNION ALL ") + $"SELECT styleid,color_id,'{item}' item"
-                        + string.Concat(sizes.Select(s => $",CAST(SUM(IF(size_id={s["id"]},{field},0)) AS SIGNED) `{s["sizeid"].ToString().Replace("`", "``")}`"))
-                        + $" FROM {temptable} GROUP BY styleid,color_id";
-                }
+                string items = string.Join(" UNION ALL ", new[] { ("可配库存", "kp_nums"), ("共享库存", "share_nums") }.Select(i => $"SELECT styleid,color_id,'{i.Item1}' item"
+                    + string.Concat(sizes.Select(s => $",CAST(SUM(IF(size_id={s["id"]},{i.Item2},0)) AS SIGNED) `{s["sizeid"].ToString().Replace("`", "``")}`"))
+                    + $" FROM {temptable} GROUP BY styleid,color_id"));
                 string total = temptable + "_sum";
                 dbase.Execute($"CREATE OR REPLACE TABLE {total} AS SELECT ROW_NUMBER() OVER (ORDER BY styleid,color_id,item='共享库存') xuhao,x.* FROM ({items}) x");
                 return total;
