@@ -37,8 +37,7 @@ public static class Program
         {
             string queue = EnumProducterType.NextSaleAdd_StockShare.ToString();
             using var conn = ProducterHelper.Connect();
-            using var channel = conn.CreateModel();
-            channel.QueueDeclare(queue, true, false, false, null);
+            using var channel = ProducterHelper.OpenQueue(conn, EnumProducterType.NextSaleAdd_StockShare);
             var consumer = new EventingBasicConsumer(channel);
             consumer.Received += (s, e) =>
             {

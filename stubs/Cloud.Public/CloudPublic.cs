@@ -139,11 +139,17 @@ namespace Cloud.Public.BusinessLogic.RabbitMQ
     {
         public static IConnection Connect() => new ConnectionFactory { HostName = Settings.Get("CLOUD_RABBITMQ", "localhost") }.CreateConnection();
 
+        public static IModel OpenQueue(IConnection conn, EnumProducterType type)
+        {
+            var channel = conn.CreateModel();
+            channel.QueueDeclare(type.ToString(), true, false, false, null);
+            return channel;
+        }
+
         public static void SendRabbitMQ(CloudParamEntity param, EnumProducterType type, string key, object state, string idName)
         {
             using var conn = Connect();
-            using var channel = conn.CreateModel();
-            channel.QueueDeclare(type.ToString(), true, false, false, null);
+            using var channel = OpenQueue(conn, type);
             var props = channel.CreateBasicProperties();
             props.Persistent = true;
             channel.BasicPublish("", type.ToString(), props, Encoding.UTF8.GetBytes(JsonHelper.ModelToJson(param)));

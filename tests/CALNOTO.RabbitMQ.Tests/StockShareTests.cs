@@ -57,8 +57,7 @@ INSERT INTO b_clothing VALUES (11,1,1,1),(12,1,1,2),(13,1,2,1),(21,2,1,1); INSER
         Sql("INSERT INTO c_next_stockshare VALUES (11,8)");
         string queue = EnumProducterType.NextSaleAdd_StockShare.ToString();
         using var conn = ProducterHelper.Connect();
-        using var channel = conn.CreateModel();
-        channel.QueueDeclare(queue, true, false, false, null);
+        using var channel = ProducterHelper.OpenQueue(conn, EnumProducterType.NextSaleAdd_StockShare);
         channel.QueuePurge(queue);
         Call("business.stockshare.change.test", "bill_code=B9", "clothing_id=11", "nums=3");
         Program.Consume(channel.BasicGet(queue, true).Body.ToArray());
